@@ -232,7 +232,7 @@ namespace ZENDERIX
 
                         //if we found a key that matches what we are looking for, 
                         //try to get its value(s) and push them to the list
-                        if (subKeyName == searchKey)
+                        if (string.Compare(subKeyName, searchKey, true) == 0)
                         {
                             try
                             {

@@ -159,6 +159,27 @@ namespace ZENDERIX.Tests
             }
         }
 
+        [Theory]
+        [InlineData(DialogResult.OK, false)]
+        [InlineData(DialogResult.Cancel, true)]
+        public void UninstallRemovesInstalledExtensionsOnlyWhenConfirmed(DialogResult answer, bool kept)
+        {
+            Entry(Uninstall32, 0x06020000);
+            foreach (string extension in extensions)
+            {
+                Stage(Installed(extension), "new.txt");
+            }
+
+            List<string> captions = new List<string>();
+            InstallUtil(answer, captions, "/u", "Installer1.dll");
+
+            Assert.Equal(new[] { "警告" }, captions);
+            foreach (string extension in extensions)
+            {
+                Assert.Equal(kept, Directory.Exists(Installed(extension)));
+            }
+        }
+
         [Fact]
         public void RunCmdReturnsTheCommandsOutput()
         {

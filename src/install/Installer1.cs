@@ -87,28 +87,7 @@ namespace ZENDERIX
            object sender, InstallEventArgs e)
         {
             Console.WriteLine("\nBefore Install");
-            //找出UninstallTag
-            RegistryKey localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
-                (Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32));
-            RegistryKey ixdevoKeyReg;
-
-            if (is32)
-            {
-                if (Environment.Is64BitOperatingSystem)
-                {
-                    ixdevoKeyReg = localMachine.OpenSubKey(regkey32);
-                }
-                else
-                {
-                    ixdevoKeyReg = localMachine.OpenSubKey(regkeyos32);
-                }
-            }
-            else
-            {
-                ixdevoKeyReg = localMachine.OpenSubKey(regkey64);
-            }
-            //找出NDC在UninstallTag中的值
-            SearchSubKeys(ixdevoKeyReg, "Uninstall");
+            RegistryKey localMachine = SearchUninstallTag();
             //檢查啟動安裝時的版本資訊，是否符合條件
             CheckVerInfo();
             if ((haveflag && verflag))
@@ -147,6 +126,33 @@ namespace ZENDERIX
             }
         }
 
+        //找出UninstallTag，及NDC在UninstallTag中的值
+        private RegistryKey SearchUninstallTag()
+        {
+            RegistryKey localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                (Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32));
+            RegistryKey ixdevoKeyReg;
+
+            if (is32)
+            {
+                if (Environment.Is64BitOperatingSystem)
+                {
+                    ixdevoKeyReg = localMachine.OpenSubKey(regkey32);
+                }
+                else
+                {
+                    ixdevoKeyReg = localMachine.OpenSubKey(regkeyos32);
+                }
+            }
+            else
+            {
+                ixdevoKeyReg = localMachine.OpenSubKey(regkey64);
+            }
+            //找出NDC在UninstallTag中的值
+            SearchSubKeys(ixdevoKeyReg, "Uninstall");
+            return localMachine;
+        }
+
         private void Closeinstaller()
         {
             RunCmd(@"taskkill.exe /FI ""WINDOWTITLE eq " + (productname ?? "").Replace("\"", "") + @""" /F");
@@ -174,6 +180,7 @@ namespace ZENDERIX
                 ndcprocess.Close();
                 return;
             }
+            SearchUninstallTag();
             Clearextensions();
         }
 

@@ -181,6 +181,30 @@ namespace ZENDERIX.Tests
         }
 
         [Fact]
+        public void MoveDirectoryReplacesAnExistingTarget()
+        {
+            Stage("target", "old.txt");
+            Stage(@"c:\temp\hyperlink", "new.txt");
+
+            Assert.Empty(Answering(DialogResult.OK, () => Installer1.MoveDirectory("target", "hyperlink")));
+
+            Assert.Equal(new[] { "new.txt" }, Array.ConvertAll(Directory.GetFiles("target"), Path.GetFileName));
+            Assert.False(Directory.Exists(@"c:\temp\hyperlink"));
+        }
+
+        [Fact]
+        public void DeleteDirectoryRemovesATreeWithAReadOnlyFile()
+        {
+            Stage(Path.Combine("tree", "sub"), "file.txt");
+            Stage("tree", "readonly.txt");
+            File.SetAttributes(Path.Combine("tree", "readonly.txt"), FileAttributes.ReadOnly);
+
+            Installer1.DeleteDirectory("tree");
+
+            Assert.False(Directory.Exists("tree"));
+        }
+
+        [Fact]
         public void RunCmdReturnsTheCommandsOutput()
         {
             Assert.Equal("hello world\n", Installer1.RunCmd("echo hello world"));

@@ -359,6 +359,7 @@ namespace ZENDERIX
             else
             {
                 DeleteDirectory(target_dir);
+                dir.Refresh();
                 if (dir.Exists)
                 {
                     MessageBox.Show(move_dir + " 目錄無法安裝，請重新安裝更新程序。");

@@ -74,7 +74,7 @@ namespace ZENDERIX.Tests
             {
                 timer.Tick += delegate
                 {
-                    foreach (Form form in new List<Form>(System.Linq.Enumerable.Cast<Form>(Application.OpenForms)))
+                    foreach (Form form in Application.OpenForms)
                     {
                         if (answered.Add(form))
                         {

@@ -16,6 +16,7 @@ namespace ZENDERIX.Tests
         static readonly string[] extensions = { "IXDEVOHelp", "hyperlink", "onekey2odf" };
         readonly string initial = Directory.GetCurrentDirectory();
         readonly string work = NewFolder();
+        string inst = "inst";
 
         static Installer1Tests()
         {
@@ -27,13 +28,14 @@ namespace ZENDERIX.Tests
         {
             Directory.SetCurrentDirectory(work);
             File.Copy(typeof(Installer1).Assembly.Location, "Installer1.dll");
-            Directory.CreateDirectory("inst");
+            Directory.CreateDirectory(inst);
         }
 
         public void Dispose()
         {
             Directory.SetCurrentDirectory(initial);
             Registry.LocalMachine.DeleteSubKeyTree("Software", false);
+            Directory.Delete(Path.Combine(work, inst), true);
             Directory.Delete(work, true);
         }
 
@@ -46,7 +48,7 @@ namespace ZENDERIX.Tests
 
         string Installed(string extension)
         {
-            return Path.Combine(work, "inst", @"share\extensions\" + extension);
+            return Path.Combine(work, inst, @"share\extensions\" + extension);
         }
 
         static void Stage(string folder, string file)
@@ -61,7 +63,7 @@ namespace ZENDERIX.Tests
             {
                 entry.SetValue("DisplayName", "ixdevo odfapplication TOOLS");
                 entry.SetValue("Version", version);
-                entry.SetValue("InstallLocation", Path.Combine(work, "inst") + "/");
+                entry.SetValue("InstallLocation", Path.Combine(work, inst) + "/");
             }
         }
 
@@ -109,9 +111,13 @@ namespace ZENDERIX.Tests
             return output.ToString();
         }
 
-        [Fact]
-        public void InstallMovesStagedExtensionsIntoInstallLocation()
+        [Theory]
+        [InlineData("inst")]
+        [InlineData("/dev/shm/ixdevo")] //on another volume (tmpfs) than the staged folders
+        public void InstallMovesStagedExtensionsIntoInstallLocation(string location)
         {
+            inst = location;
+            Directory.CreateDirectory(inst);
             Entry(Uninstall32, 0x06020000);
             foreach (string extension in extensions)
             {

@@ -354,7 +354,7 @@ namespace ZENDERIX
             DirectoryInfo rdir = new DirectoryInfo(@"c:\temp\" + move_dir);
             if (!dir.Exists)
             {
-                rdir.MoveTo(target_dir);
+                MoveDirectoryTo(rdir, target_dir);
             }
             else
             {
@@ -366,8 +366,30 @@ namespace ZENDERIX
                 }
                 else
                 {
-                    rdir.MoveTo(target_dir);
+                    MoveDirectoryTo(rdir, target_dir);
                 }
+            }
+        }
+
+        //MoveTo無法跨磁碟移動目錄，此時改為逐一移動其中的檔案及子目錄
+        private static void MoveDirectoryTo(DirectoryInfo rdir, string target_dir)
+        {
+            try
+            {
+                rdir.MoveTo(target_dir);
+            }
+            catch (IOException e) when (!(e is DirectoryNotFoundException))
+            {
+                Directory.CreateDirectory(target_dir);
+                foreach (FileInfo file in rdir.GetFiles())
+                {
+                    file.MoveTo(Path.Combine(target_dir, file.Name));
+                }
+                foreach (DirectoryInfo sub_dir in rdir.GetDirectories())
+                {
+                    MoveDirectoryTo(sub_dir, Path.Combine(target_dir, sub_dir.Name));
+                }
+                rdir.Delete();
             }
         }
 

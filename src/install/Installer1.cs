@@ -59,20 +59,14 @@ namespace ZENDERIX
         public override void Install(IDictionary stateSaver)
         {
             base.Install(stateSaver);
-            string ProductName = null;
-            IntPtr hwnd;
-            Process[] processes;
-
-            ProductName = productname;
-            hwnd = IntPtr.Zero;
-
-            processes = Process.GetProcessesByName("msiexec");
+            IntPtr hwnd = IntPtr.Zero;
+            Process[] processes = Process.GetProcessesByName("msiexec");
 
             if ((processes != null) && (processes.Length > 0))
             {
                 foreach (Process p in processes)
                 {
-                    if (p.MainWindowTitle == ProductName)
+                    if (p.MainWindowTitle == productname)
                     {
                         ndcprocess = p;
                         hwnd = p.MainWindowHandle;
@@ -80,7 +74,6 @@ namespace ZENDERIX
                     }
                 }
             }
-            return;
         }
 
         private void BeforeInstallEventHandler(

@@ -83,7 +83,7 @@ namespace ZENDERIX
             RegistryKey localMachine = SearchUninstallTag();
             //檢查啟動安裝時的版本資訊，是否符合條件
             CheckVerInfo();
-            if ((haveflag && verflag))
+            if (haveflag && verflag)
             {
                 //進入安裝畫面
                 Clearextensions();
@@ -243,8 +243,7 @@ namespace ZENDERIX
                                     {
                                         if (string.Compare(searchKey, "Uninstall", true) == 0)
                                         {
-                                            string name = null;
-                                            name = (string)data.GetValue("DisplayName");
+                                            string name = (string)data.GetValue("DisplayName");
                                             //移除DisplayName中的空白字元
                                             if ((name != null) && (name != ""))
                                             {
@@ -253,7 +252,7 @@ namespace ZENDERIX
                                             }
                                             if (string.Compare(name, ndcname, true) == 0)
                                             {
-                                                ClientNDCver = ((int)data.GetValue("Version"));
+                                                ClientNDCver = (int)data.GetValue("Version");
                                                 inspathString = (string)data.GetValue("InstallLocation");
                                                 haveflag = true;
                                                 found = true;
@@ -294,9 +293,7 @@ namespace ZENDERIX
 
         private void Clearextensions()
         {
-            string target_dir = null;
-
-            target_dir = inspathString + @"share\extensions\IXDEVOHelp";
+            string target_dir = inspathString + @"share\extensions\IXDEVOHelp";
             DeleteDirectory(target_dir);
 
             target_dir = inspathString + @"share\extensions\hyperlink";
@@ -307,9 +304,7 @@ namespace ZENDERIX
         }
         private void Moveextensions()
         {
-            string target_dir = null;
-
-            target_dir = inspathString + @"share\extensions\IXDEVOHelp";
+            string target_dir = inspathString + @"share\extensions\IXDEVOHelp";
             MoveDirectory(target_dir, @"IXDEVOHelp");
 
             target_dir = inspathString + @"share\extensions\hyperlink";
@@ -415,7 +410,7 @@ namespace ZENDERIX
         }
     }
 
-    public class WindowWrapper : System.Windows.Forms.IWin32Window
+    public class WindowWrapper : IWin32Window
     {
         public WindowWrapper(IntPtr handle)
         {
